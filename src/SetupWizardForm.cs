@@ -226,8 +226,9 @@ namespace BeldaLor
             bottomBar.Controls.Add(btnNext);
             bottomBar.Controls.Add(btnCancel);
             // The bottom bar is added before the header and the content panel. Docking is laid out
-            // in reverse order of addition, so the Fill panel takes only the space left between
-            // the header and the bottom bar.
+            // in reverse order of addition, so the content panel is brought to the front below
+            // once it is added: it is then docked last and fills only the space left between the
+            // header and the bottom bar.
             this.Controls.Add(bottomBar);
 
             // Header Panel
@@ -266,6 +267,7 @@ namespace BeldaLor
             // Main Content Container
             contentPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
             this.Controls.Add(contentPanel);
+            contentPanel.BringToFront();
 
             // Initialize all page panels
             pagePanels[PageWelcome] = CreateWelcomePage();
