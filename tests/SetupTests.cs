@@ -47,7 +47,7 @@ namespace BeldaLor.Tests
             try
             {
                 SetupWizardForm wizard = StartWizard();
-                Next(wizard);
+                Click(wizard, "btnNext");
                 Do(wizard, () =>
                 {
                     // The License page's first line lies between the header and the bottom bar.
@@ -56,15 +56,15 @@ namespace BeldaLor.Tests
                     Rectangle instruction = OnScreen(Get<Panel[]>(wizard, "pagePanels")[1].Controls[0]);
                     Assert.True(instruction.Top >= header.Bottom && instruction.Bottom <= bottom.Top, "License instruction is covered: " + instruction);
                 });
-                Next(wizard);
+                Click(wizard, "btnNext");
                 Do(wizard, () => Get<TextBox>(wizard, "txtDestination").Text = dir);
-                Next(wizard);
+                Click(wizard, "btnNext");
                 Do(wizard, () => Get<CheckBox>(wizard, "chkAutoStart").Checked = true);
-                Next(wizard);
-                Next(wizard);
+                Click(wizard, "btnNext");
+                Click(wizard, "btnNext");
                 Assert.True(Until(() => Get<int>(wizard, "currentPageIndex") == 6, 60), "the Finished page was not reached");
                 Do(wizard, () => Get<CheckBox>(wizard, "chkLaunchOnFinish").Checked = false);
-                Next(wizard);
+                Click(wizard, "btnNext");
                 Assert.True(Until(() => wizard.IsDisposed, 10), "Finish did not close the wizard");
             }
             finally
@@ -79,10 +79,10 @@ namespace BeldaLor.Tests
         }
 
         [Fact]
-        public void LicenseNextFollowsTheAcceptChoice()
+        public void LicenseAndDestinationPagesHoldBackNext()
         {
             SetupWizardForm wizard = StartWizard();
-            Next(wizard);
+            Click(wizard, "btnNext");
             Do(wizard, () =>
             {
                 Button next = Get<Button>(wizard, "btnNext");
@@ -90,8 +90,23 @@ namespace BeldaLor.Tests
                 Assert.False(next.Enabled);
                 Get<RadioButton>(wizard, "rbAccept").PerformClick();
                 Assert.True(next.Enabled);
-                wizard.Close();
             });
+
+            Click(wizard, "btnNext");
+            Do(wizard, () => Get<TextBox>(wizard, "txtDestination").Text = "  ");
+            Click(wizard, "btnNext");
+            Answer("Invalid Path", "OK");
+            Assert.Equal(2, Get<int>(wizard, "currentPageIndex"));
+            Do(wizard, wizard.Close);
+        }
+
+        [Fact]
+        public void CancelClosesSetupOnYes()
+        {
+            SetupWizardForm wizard = StartWizard();
+            Click(wizard, "btnCancel");
+            Answer("Exit Setup", "Yes");
+            Assert.True(Until(() => wizard.IsDisposed, 10), "Setup did not close");
         }
 
         [Fact]
@@ -261,14 +276,22 @@ namespace BeldaLor.Tests
             return wizard;
         }
 
-        private static void Do(SetupWizardForm wizard, Action action)
+        private static void Do(Control control, Action action)
         {
-            wizard.Invoke(action);
+            control.Invoke(action);
         }
 
-        private static void Next(SetupWizardForm wizard)
+        private static void Click(SetupWizardForm wizard, string button)
         {
-            Do(wizard, () => Get<Button>(wizard, "btnNext").PerformClick());
+            wizard.BeginInvoke(new Action(() => Get<Button>(wizard, button).PerformClick()));
+        }
+
+        /// <summary>Waits for the message box with this caption and clicks one of its buttons.</summary>
+        private static void Answer(string caption, string button)
+        {
+            Form box = null;
+            Assert.True(Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption)) != null, 10), "no " + caption + " box");
+            Do(box, () => box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick());
         }
 
         private static T Get<T>(SetupWizardForm wizard, string field)
