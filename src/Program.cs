@@ -283,8 +283,9 @@ namespace BeldaLor
 
                                 // The target is passed along so the copy removes the same folder
                                 // this process resolved. The quotes keep a path with spaces as one
-                                // argument.
-                                string spawnedArgs = "/uninstall /fromtemp \"/targetdir=" + targetDir + "\"";
+                                // argument, and a trailing backslash is dropped so that it does not
+                                // escape the closing quote.
+                                string spawnedArgs = "/uninstall /fromtemp \"/targetdir=" + targetDir.TrimEnd('\\') + "\"";
                                 if (isSilent)
                                 {
                                     spawnedArgs += " /silent";
@@ -594,9 +595,17 @@ namespace BeldaLor
             catch
             {
                 System.Threading.Thread.Sleep(300);
-                // One last retry after 300 ms. If this also fails, the exception is not caught
-                // here.
-                entry.ExtractToFile(destinationPath, true);
+                // One last retry after 300 ms. If this also fails, the old file is put back under
+                // its name and the exception goes to the caller.
+                try
+                {
+                    entry.ExtractToFile(destinationPath, true);
+                }
+                catch
+                {
+                    try { if (File.Exists(stagingPath)) { File.Delete(destinationPath); File.Move(stagingPath, destinationPath); } } catch { }
+                    throw;
+                }
             }
 
             if (File.Exists(stagingPath))
@@ -641,13 +650,17 @@ namespace BeldaLor
         }
 
         /// <summary>
-        /// Any exception ends the install quietly. The finally block always exits with code 0, so
-        /// this method never returns to Main.
+        /// Any exception ends the install with exit code 1, and otherwise the finally block exits
+        /// with code 0, so this method never returns to Main.
         /// </summary>
         public static void PerformSilentInstall(string targetInstallDir, bool shouldLaunch)
         {
+            int exitCode = 0;
             try
             {
+                // A relative folder, as /dir= may give, is made full for the prefix check below.
+                targetInstallDir = Path.GetFullPath(targetInstallDir);
+
                 // Processes are stopped first so that files in use do not force the slower rename
                 // path in SafeExtractEntry.
                 EnsureProcessesTerminated();
@@ -669,8 +682,8 @@ namespace BeldaLor
                             foreach (ZipArchiveEntry entry in archive.Entries)
                             {
                                 // Entries whose resolved path does not start with targetInstallDir
-                                // are skipped. targetInstallDir must be a full path in the same
-                                // form GetFullPath produces, or every entry is skipped.
+                                // are skipped. targetInstallDir was made full above, in the same
+                                // form GetFullPath produces here.
                                 string destinationPath = Path.GetFullPath(Path.Combine(targetInstallDir, entry.FullName));
                                 if (destinationPath.StartsWith(targetInstallDir, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -775,10 +788,10 @@ namespace BeldaLor
                     catch { }
                 }
             }
-            catch { }
+            catch { exitCode = 1; }
             finally
             {
-                Environment.Exit(0);
+                Environment.Exit(exitCode);
             }
         }
 

@@ -28,6 +28,7 @@ namespace BeldaLor
         private bool isExistingOrUpdate;
         private bool autoStartInstallOnLoad;
         private int currentPageIndex = 0;
+        private bool installWorkerRunning;
 
         // Main Layout Panels
         private Panel bottomBar;
@@ -197,7 +198,10 @@ namespace BeldaLor
             bottomBar = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(248, 250, 252) };
             bottomBar.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, bottomBar.Width, 0);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawLine(pen, 0, 0, bottomBar.Width, 0);
+                }
             };
 
             Label lblVersion = new Label
@@ -220,6 +224,9 @@ namespace BeldaLor
             btnCancel = new Button { Text = "Cancel", Size = new Size(92, 32), Location = new Point(558, 14) };
             StyleSecondaryButton(btnCancel);
             btnCancel.Click += OnCancelClicked;
+            // The window's close button is held back while the worker runs, for the same reason
+            // as Cancel.
+            this.FormClosing += (s, e) => { if (installWorkerRunning) e.Cancel = true; };
 
             bottomBar.Controls.Add(lblVersion);
             bottomBar.Controls.Add(btnBack);
@@ -240,7 +247,10 @@ namespace BeldaLor
                 {
                     e.Graphics.FillRectangle(accentBrush, 0, 0, headerPanel.Width, 3);
                 }
-                e.Graphics.DrawLine(new Pen(Color.FromArgb(226, 232, 240)), 0, headerPanel.Height - 1, headerPanel.Width, headerPanel.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawLine(pen, 0, headerPanel.Height - 1, headerPanel.Width, headerPanel.Height - 1);
+                }
 
                 // Step Progress Line
                 if (currentPageIndex >= PageLicense && currentPageIndex <= PageInstalling)
@@ -288,10 +298,10 @@ namespace BeldaLor
             }
 
             // In the auto-start mode the wizard opens directly on the Installing page, which
-            // starts the worker at once.
+            // starts the worker once the form has loaded and has a handle for it to post to.
             if (autoStartInstallOnLoad)
             {
-                GoToPage(PageInstalling);
+                this.Load += (s, e) => GoToPage(PageInstalling);
             }
             else
             {
@@ -379,7 +389,10 @@ namespace BeldaLor
             Panel featureCard = new Panel { Location = new Point(212, 178), Size = new Size(430, 118), BackColor = Color.FromArgb(248, 250, 252) };
             featureCard.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, featureCard.Width - 1, featureCard.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, featureCard.Width - 1, featureCard.Height - 1);
+                }
             };
 
             Label lblFeatureTitle = new Label
@@ -439,7 +452,10 @@ namespace BeldaLor
             Panel txtBorder = new Panel { Location = new Point(28, 46), Size = new Size(608, 200), BackColor = Color.FromArgb(248, 250, 252), Padding = new Padding(1) };
             txtBorder.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(203, 213, 225)), 0, 0, txtBorder.Width - 1, txtBorder.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(203, 213, 225)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, txtBorder.Width - 1, txtBorder.Height - 1);
+                }
             };
 
             TextBox txtLicense = new TextBox
@@ -545,7 +561,10 @@ namespace BeldaLor
             Panel cardDest = new Panel { Location = new Point(28, 76), Size = new Size(608, 92), BackColor = Color.FromArgb(248, 250, 252) };
             cardDest.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, cardDest.Width - 1, cardDest.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, cardDest.Width - 1, cardDest.Height - 1);
+                }
             };
 
             Label lblFolTitle = new Label
@@ -661,7 +680,10 @@ namespace BeldaLor
             Panel cardTasks = new Panel { Location = new Point(28, 68), Size = new Size(608, 160), BackColor = Color.FromArgb(248, 250, 252) };
             cardTasks.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, cardTasks.Width - 1, cardTasks.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, cardTasks.Width - 1, cardTasks.Height - 1);
+                }
             };
 
             Label lblTasksTitle = new Label
@@ -736,7 +758,10 @@ namespace BeldaLor
             Panel summaryBorder = new Panel { Location = new Point(28, 68), Size = new Size(608, 224), BackColor = Color.FromArgb(248, 250, 252), Padding = new Padding(8) };
             summaryBorder.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, summaryBorder.Width - 1, summaryBorder.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, summaryBorder.Width - 1, summaryBorder.Height - 1);
+                }
             };
 
             txtSummary = new TextBox
@@ -790,7 +815,10 @@ namespace BeldaLor
             Panel progressCard = new Panel { Location = new Point(28, 64), Size = new Size(608, 136), BackColor = Color.FromArgb(248, 250, 252) };
             progressCard.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(226, 232, 240)), 0, 0, progressCard.Width - 1, progressCard.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(226, 232, 240)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, progressCard.Width - 1, progressCard.Height - 1);
+                }
             };
 
             lblInstallStatus = new Label
@@ -917,7 +945,10 @@ namespace BeldaLor
             Panel readyCard = new Panel { Location = new Point(212, 162), Size = new Size(430, 96), BackColor = Color.FromArgb(240, 253, 244) };
             readyCard.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(187, 247, 208)), 0, 0, readyCard.Width - 1, readyCard.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(187, 247, 208)))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, readyCard.Width - 1, readyCard.Height - 1);
+                }
             };
 
             Label lblCardTitle = new Label
@@ -1074,6 +1105,7 @@ namespace BeldaLor
                     // The install runs off the UI thread so that the window keeps painting while
                     // files are extracted. Every path that enters this page starts a new worker,
                     // so the page must be entered only once per run.
+                    installWorkerRunning = true;
                     ThreadPool.QueueUserWorkItem(new WaitCallback(ExecuteInstallWorker));
                     break;
 
@@ -1195,6 +1227,8 @@ namespace BeldaLor
                 Program.EnsureProcessesTerminated(6);
 
                 SetInstallStatus("Creating installation directory...", 10);
+                // A relative folder, as /dir= may give, is made full for the prefix check below.
+                targetInstallDir = Path.GetFullPath(targetInstallDir);
                 if (!Directory.Exists(targetInstallDir))
                 {
                     Directory.CreateDirectory(targetInstallDir);
@@ -1343,6 +1377,7 @@ namespace BeldaLor
                 // Transition to Finished page on UI thread
                 this.BeginInvoke(new Action(() =>
                 {
+                    installWorkerRunning = false;
                     // In the auto-start mode the Finished page is skipped, and the app is launched
                     // or the wizard closed directly, depending on launchAfterInstall.
                     if (autoStartInstallOnLoad)
@@ -1359,6 +1394,7 @@ namespace BeldaLor
             {
                 this.BeginInvoke(new Action(() =>
                 {
+                    installWorkerRunning = false;
                     MessageBox.Show("An error occurred during installation:\r\n\r\n" + ex.Message, "Installation Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     this.Close();
                 }));

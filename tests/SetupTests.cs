@@ -62,6 +62,8 @@ namespace BeldaLor.Tests
                 Do(wizard, () => Get<CheckBox>(wizard, "chkAutoStart").Checked = true);
                 Click(wizard, "btnNext");
                 Click(wizard, "btnNext");
+                // Closing the window while the install runs is held back.
+                Do(wizard, wizard.Close);
                 Assert.True(Until(() => Get<int>(wizard, "currentPageIndex") == 6, 60), "the Finished page was not reached");
                 Do(wizard, () => Get<CheckBox>(wizard, "chkLaunchOnFinish").Checked = false);
                 Click(wizard, "btnNext");
@@ -147,6 +149,11 @@ namespace BeldaLor.Tests
             Assert.Equal(dir, UninstallValue("InstallLocation"));
             Assert.Equal("\"" + Path.Combine(dir, "uninstall.exe") + "\" /uninstall", UninstallValue("UninstallString"));
             Assert.Equal((int)(size / 1024), UninstallValue("EstimatedSize"));
+
+            // A payload file that cannot be written ends the install with an error code.
+            string blocked = Path.Combine(temp, "Blocked");
+            Directory.CreateDirectory(Path.Combine(blocked, Program.AppExeName));
+            Assert.Equal(1, RunSetup(typeof(Program).Assembly.Location, "/silent \"/dir=" + blocked + "\""));
         }
 
         [Fact]
