@@ -53,67 +53,67 @@ namespace BeldaLor
 
             foreach (string arg in args)
             {
-                // The argument is only trimmed. All matches below ignore case anyway.
-                string loweredArg = arg.Trim();
-                if (loweredArg.Equals("/uninstall", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-uninstall", StringComparison.OrdinalIgnoreCase))
+                // The argument is only trimmed, because all matches below ignore case.
+                string trimmedArg = arg.Trim();
+                if (trimmedArg.Equals("/uninstall", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-uninstall", StringComparison.OrdinalIgnoreCase))
                 {
                     isUninstall = true;
                 }
-                else if (loweredArg.Equals("/fromtemp", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-fromtemp", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/fromtemp", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-fromtemp", StringComparison.OrdinalIgnoreCase))
                 {
                     isFromTemp = true;
                 }
-                else if (loweredArg.StartsWith("/targetdir=", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.StartsWith("/targetdir=", StringComparison.OrdinalIgnoreCase))
                 {
                     // 11 is the length of "/targetdir=". Quotes and spaces around the value are
                     // trimmed. Only the slash form is accepted.
-                    targetDirArg = loweredArg.Substring(11).Trim('"', ' ');
+                    targetDirArg = trimmedArg.Substring(11).Trim('"', ' ');
                 }
-                else if (loweredArg.Equals("/silent", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-silent", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/s", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-s", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/verysilent", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-verysilent", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/quiet", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-quiet", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/q", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-q", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/silent", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-silent", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/s", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-s", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/verysilent", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-verysilent", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/quiet", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-quiet", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/q", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-q", StringComparison.OrdinalIgnoreCase))
                 {
                     isSilent = true;
                 }
-                else if (loweredArg.Equals("/update", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-update", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/auto", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-auto", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/autoupdate", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-autoupdate", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/update", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-update", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/auto", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-auto", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/autoupdate", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-autoupdate", StringComparison.OrdinalIgnoreCase))
                 {
                     isAutoUpdate = true;
                     forceLaunch = true; 
                 }
-                else if (loweredArg.Equals("/background", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-background", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/bg", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-bg", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/background", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-background", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/bg", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-bg", StringComparison.OrdinalIgnoreCase))
                 {
                     isSilent = true;
                     isAutoUpdate = true;
                     forceLaunch = true;
                 }
-                else if (loweredArg.Equals("/wizard", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-wizard", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/setup", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-setup", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/interactive", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-interactive", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/gui", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-gui", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/fresh", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-fresh", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/wizard", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-wizard", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/setup", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-setup", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/interactive", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-interactive", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/gui", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-gui", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/fresh", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-fresh", StringComparison.OrdinalIgnoreCase))
                 {
                     forceInteractive = true;
                 }
-                else if (loweredArg.Equals("/launch", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-launch", StringComparison.OrdinalIgnoreCase) ||
-                         loweredArg.Equals("/run", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-run", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/launch", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-launch", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedArg.Equals("/run", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-run", StringComparison.OrdinalIgnoreCase))
                 {
                     forceLaunch = true;
                     explicitLaunch = true;
                 }
-                else if (loweredArg.Equals("/nolaunch", StringComparison.OrdinalIgnoreCase) || loweredArg.Equals("-nolaunch", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.Equals("/nolaunch", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-nolaunch", StringComparison.OrdinalIgnoreCase))
                 {
                     forceLaunch = false;
                     forceNoLaunch = true;
                 }
-                else if (loweredArg.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase))
+                else if (trimmedArg.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase))
                 {
                     // 5 is the length of "/dir=". Only the slash form is accepted.
-                    customSavePath = loweredArg.Substring(5).Trim('"', ' ');
+                    customSavePath = trimmedArg.Substring(5).Trim('"', ' ');
                 }
             }
 
