@@ -30,12 +30,12 @@ namespace BeldaLor
             bool isSilent = false;
             bool isAutoUpdate = false;
             // Launch is on by default. The checks after the loop decide whether it stays on.
-            bool forceLaunch = true;
+            bool shouldLaunch = true;
             bool forceNoLaunch = false;
             bool explicitLaunch = false;
             bool forceInteractive = false;
             bool isFromTemp = false;
-            string customSavePath = null;
+            string customInstallDir = null;
             string targetDirArg = null;
 
             try
@@ -82,14 +82,14 @@ namespace BeldaLor
                          trimmedArg.Equals("/autoupdate", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-autoupdate", StringComparison.OrdinalIgnoreCase))
                 {
                     isAutoUpdate = true;
-                    forceLaunch = true; 
+                    shouldLaunch = true; 
                 }
                 else if (trimmedArg.Equals("/background", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-background", StringComparison.OrdinalIgnoreCase) ||
                          trimmedArg.Equals("/bg", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-bg", StringComparison.OrdinalIgnoreCase))
                 {
                     isSilent = true;
                     isAutoUpdate = true;
-                    forceLaunch = true;
+                    shouldLaunch = true;
                 }
                 else if (trimmedArg.Equals("/wizard", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-wizard", StringComparison.OrdinalIgnoreCase) ||
                          trimmedArg.Equals("/setup", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-setup", StringComparison.OrdinalIgnoreCase) ||
@@ -102,38 +102,38 @@ namespace BeldaLor
                 else if (trimmedArg.Equals("/launch", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-launch", StringComparison.OrdinalIgnoreCase) ||
                          trimmedArg.Equals("/run", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-run", StringComparison.OrdinalIgnoreCase))
                 {
-                    forceLaunch = true;
+                    shouldLaunch = true;
                     explicitLaunch = true;
                 }
                 else if (trimmedArg.Equals("/nolaunch", StringComparison.OrdinalIgnoreCase) || trimmedArg.Equals("-nolaunch", StringComparison.OrdinalIgnoreCase))
                 {
-                    forceLaunch = false;
+                    shouldLaunch = false;
                     forceNoLaunch = true;
                 }
                 else if (trimmedArg.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase))
                 {
                     // 5 is the length of "/dir=". Only the slash form is accepted.
-                    customSavePath = trimmedArg.Substring(5).Trim('"', ' ');
+                    customInstallDir = trimmedArg.Substring(5).Trim('"', ' ');
                 }
             }
 
             // Silent runs do not launch unless /launch or an update switch was given.
             if (isSilent && !explicitLaunch && !isAutoUpdate)
             {
-                forceLaunch = false;
+                shouldLaunch = false;
             }
 
             // /nolaunch wins over every other switch, whatever order the switches come in.
             if (forceNoLaunch)
             {
-                forceLaunch = false;
+                shouldLaunch = false;
             }
 
             if (isUninstall)
             {
                 // Uninstall target precedence: /targetdir, then /dir, then the registry location
                 // or the default folder.
-                string uninstallTarget = !string.IsNullOrEmpty(targetDirArg) ? targetDirArg : (!string.IsNullOrEmpty(customSavePath) ? customSavePath : GetInstalledDir());
+                string uninstallTarget = !string.IsNullOrEmpty(targetDirArg) ? targetDirArg : (!string.IsNullOrEmpty(customInstallDir) ? customInstallDir : GetInstalledDir());
                 PerformUninstall(uninstallTarget, isSilent, isFromTemp);
                 return;
             }
@@ -142,24 +142,24 @@ namespace BeldaLor
             bool existingInstall = IsExistingInstallation(out detectedDir);
             // An explicit /dir overrides a detected installation. Otherwise updates go into the
             // existing folder.
-            if (existingInstall && string.IsNullOrEmpty(customSavePath))
+            if (existingInstall && string.IsNullOrEmpty(customInstallDir))
             {
-                customSavePath = detectedDir;
+                customInstallDir = detectedDir;
             }
 
-            string finalTargetDir = string.IsNullOrEmpty(customSavePath) ? GetInstalledDir() : customSavePath;
+            string finalTargetDir = string.IsNullOrEmpty(customInstallDir) ? GetInstalledDir() : customInstallDir;
 
             if (isSilent)
             {
-                PerformSilentInstall(finalTargetDir, forceLaunch);
+                PerformSilentInstall(finalTargetDir, shouldLaunch);
                 return;
             }
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // customSavePath can be null here when nothing was detected and no /dir was given. The
+            // customInstallDir can be null here when nothing was detected and no /dir was given. The
             // last argument is true only for an update without a wizard switch.
-            Application.Run(new SetupWizardForm(customSavePath, forceLaunch, existingInstall || isAutoUpdate, isAutoUpdate && !forceInteractive));
+            Application.Run(new SetupWizardForm(customInstallDir, shouldLaunch, existingInstall || isAutoUpdate, isAutoUpdate && !forceInteractive));
         }
 
         private static bool argsAreExplicitNoLaunch(string[] args)
