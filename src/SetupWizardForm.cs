@@ -785,18 +785,17 @@ namespace BeldaLor
 
         private void UpdateReadySummary()
         {
-            string info = "Destination location:\r\n" +
-                          "  " + targetInstallDir + "\r\n\r\n" +
-                          "Selected tasks:\r\n" +
-                          "  * Desktop shortcut: " + (createDesktopShortcut ? "Yes" : "No") + "\r\n" +
-                          "  * Start Menu shortcut: " + (createStartMenuShortcut ? "Yes" : "No") + "\r\n" +
-                          "  * Launch on Windows startup: " + (autoStartWithWindows ? "Yes" : "No") + "\r\n\r\n" +
-                          "Statutory components to extract:\r\n" +
-                          "  * Flutter Windows Core Engine (flutter_windows.dll)\r\n" +
-                          "  * FBR Secure Storage Windows Plugin (flutter_secure_storage_windows_plugin.dll)\r\n" +
-                          "  * Hardware & POS Native Plugins (Thermal Printing, Biometrics, Audio)\r\n" +
-                          "  * Flutter Assets & Shaders (data/icudtl.dat, data/flutter_assets)";
-            txtSummary.Text = info;
+            txtSummary.Text = "Destination location:\r\n" +
+                              "  " + targetInstallDir + "\r\n\r\n" +
+                              "Selected tasks:\r\n" +
+                              "  * Desktop shortcut: " + (createDesktopShortcut ? "Yes" : "No") + "\r\n" +
+                              "  * Start Menu shortcut: " + (createStartMenuShortcut ? "Yes" : "No") + "\r\n" +
+                              "  * Launch on Windows startup: " + (autoStartWithWindows ? "Yes" : "No") + "\r\n\r\n" +
+                              "Statutory components to extract:\r\n" +
+                              "  * Flutter Windows Core Engine (flutter_windows.dll)\r\n" +
+                              "  * FBR Secure Storage Windows Plugin (flutter_secure_storage_windows_plugin.dll)\r\n" +
+                              "  * Hardware & POS Native Plugins (Thermal Printing, Biometrics, Audio)\r\n" +
+                              "  * Flutter Assets & Shaders (data/icudtl.dat, data/flutter_assets)";
         }
 
         private Panel CreateInstallingPage()
@@ -1141,8 +1140,7 @@ namespace BeldaLor
                     // GetFullPath turns relative input into an absolute path and throws on invalid
                     // characters. The absolute form is also needed for the prefix check during
                     // extraction.
-                    string expandedPath = Path.GetFullPath(targetInstallDir);
-                    targetInstallDir = expandedPath;
+                    targetInstallDir = Path.GetFullPath(targetInstallDir);
                 }
                 catch (Exception ex)
                 {
@@ -1189,7 +1187,7 @@ namespace BeldaLor
         {
             if (launchAfterInstall)
             {
-                string exePath = Path.Combine(targetInstallDir, "di_fbr_mobile.exe");
+                string exePath = Path.Combine(targetInstallDir, Program.AppExeName);
                 if (File.Exists(exePath))
                 {
                     try
@@ -1294,7 +1292,7 @@ namespace BeldaLor
                     }
                 }
 
-                string mainExeDest = Path.Combine(targetInstallDir, "di_fbr_mobile.exe");
+                string mainExeDest = Path.Combine(targetInstallDir, Program.AppExeName);
                 string uninstExeDest = Path.Combine(targetInstallDir, "uninstall.exe");
 
                 // Copy the setup executable as the uninstaller
